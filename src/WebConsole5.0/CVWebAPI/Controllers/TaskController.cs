@@ -34,7 +34,7 @@ namespace GALLANIX.WebServer.Controllers
             string username = null;
             System.Guid gid = System.Guid.Empty;
             
-            this.WebSessionInfo.GetLoggedInUserInfo(ref gid, ref id, ref username );
+            this.WebSessionInfo.GetLoggedInUserInfo(out gid, out id, out username );
 
             this.LoggedInUserId = id;
             this.LoggedInUsername = username;
@@ -164,7 +164,8 @@ namespace GALLANIX.WebServer.Controllers
             subTaskInfo.subTask = new SubTask();
             subTaskInfo.subTask.subTaskId = subTaskId;
 
-            GetPatternForTask(data, ref pattern, ref errorString, CurrentLocaleId);
+            int error = GetPatternForTask(data, ref pattern, ref errorString, CurrentLocaleId);
+            if (error != 0) return Ok(new GenericResp { errorCode = error, errorMessage = errorString });
             
             if (pattern != null) subTaskInfo.pattern = pattern;
             
@@ -268,7 +269,7 @@ namespace GALLANIX.WebServer.Controllers
 
             CVWebHandlerTask taskHandler = new CVWebHandlerTask();
 
-            TaskOperationResp resp = taskHandler.TaskOperation(req, LoggedInUserId, CurrentLocaleId);
+            TaskOperationResp resp = taskHandler.PerformOperationReq(req, LoggedInUserId, CurrentLocaleId);
 
             return Ok(resp);
         }
