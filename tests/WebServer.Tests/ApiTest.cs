@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -45,8 +46,7 @@ namespace WebServer.Tests
 
         protected static object NewTask(string taskType, object[] associations, int subTasks = 1)
         {
-            var subTaskList = new object[subTasks];
-            for (int i = 0; i < subTasks; i++) subTaskList[i] = new { subTask = new { subTaskType = "Backup" } };
+            var subTaskList = Enumerable.Repeat<object>(new { subTask = new { subTaskType = "Backup" } }, subTasks).ToArray();
             return new { taskInfo = new { task = new { taskType }, associations, subTasks = subTaskList } };
         }
 
