@@ -98,10 +98,8 @@ namespace GALLANIX.WebServer.Handlers
         public PerformJobOperationResp PerformJobOperation(PerformJobOperationReq request, int userId, int localeId)
         {
             (request.userInfo ??= new UserInfo()).userId = userId;
-            var response = CVWebHandlerQAPI.ProcessMessageQAPI(request);
-            return response is AppMsg.GenericResp error
-                ? GetPerformJobOperationErrorResp(error.errorCode, error.errorMessage)
-                : (PerformJobOperationResp)response;
+            return CVWebHandlerQAPI.ProcessMessage<PerformJobOperationResp>(request,
+                error => GetPerformJobOperationErrorResp(error.errorCode, error.errorMessage));
         }
 
         public GetJobResultsResponse GetJobFailedItems(int jobId, int userId, int localeId)

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using Stubs;
 
@@ -17,10 +18,15 @@ namespace GALLANIX.WebServer.Handlers
         // The answer as T; an error message is thrown as a HandlerException (errorCode 2: not found).
         public static T ProcessMessage<T>(object request)
         {
+            return ProcessMessage<T>(request, error =>
+                throw new HandlerException(error.errorCode == 2 ? HttpStatusCode.NotFound : HttpStatusCode.BadRequest, error.errorMessage));
+        }
+
+        // The answer as T; an error message is turned into a T by onError.
+        public static T ProcessMessage<T>(object request, Func<AppMsg.GenericResp, T> onError)
+        {
             var response = CommServe.ProcessMessage(request);
-            if (response is AppMsg.GenericResp error)
-                throw new HandlerException(error.errorCode == 2 ? HttpStatusCode.NotFound : HttpStatusCode.BadRequest, error.errorMessage);
-            return (T)response;
+            return response is AppMsg.GenericResp error ? onError(error) : (T)response;
         }
     }
 }

@@ -32,10 +32,8 @@ namespace GALLANIX.WebServer.Handlers
 
         public GenericResp ModifyTask(ModifyTaskReq request, int userId, int localeId)
         {
-            var response = CVWebHandlerQAPI.ProcessMessageQAPI(request);
-            return response is AppMsg.GenericResp error
-                ? new GenericResp { errorCode = error.errorCode, errorMessage = error.errorMessage }
-                : (GenericResp)response;
+            return CVWebHandlerQAPI.ProcessMessage<GenericResp>(request,
+                error => new GenericResp { errorCode = error.errorCode, errorMessage = error.errorMessage });
         }
 
         public GenericResp ModifyTask(SvcModifyTaskReq request, int userId, int localeId)
