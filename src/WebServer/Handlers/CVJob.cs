@@ -29,7 +29,7 @@ namespace GALLANIX.WebServer.Handlers
         // Finished backup jobs; only the latest with lookForLastBackup, only their days with getDateListResponse.
         public GetJobCompletedDetailsResp GetCompletedBackupJobDetails(GetJobCompletedDetailsReq request, int userId, int localeId)
         {
-            request.jobFilter.jobTypeList ??= new List<EJobType> { EJobType.Backup };
+            (request.jobFilter ??= new JobFilter()).jobTypeList ??= new List<EJobType> { EJobType.Backup };
             var jobs = GetJobs(request.jobFilter, JobListCategory.Finished);
             if (request.lookForLastBackup) jobs = jobs.OrderByDescending(j => j.jobEndTime).ThenByDescending(j => j.jobId).Take(1).ToList();
             if (!request.getDateListResponse) return new GetJobCompletedDetailsResp { jobs = jobs };
