@@ -152,7 +152,7 @@ namespace GALLANIX.WebServer.Controllers
         }
 
         [HttpPost("Task/{taskId}/SubTask/{subTaskId}")]
-        public IActionResult ModifySubTask( int taskId, int subTaskId, [FromForm] __PatternData data)
+        public IActionResult ModifySubTask( int taskId, int subTaskId, [FromForm] PatternData data)
         {
             string errorString = String.Empty;
 
@@ -698,7 +698,7 @@ namespace GALLANIX.WebServer.Controllers
             return (retCode);
         }
 
-        public int GetPatternForTask( __PatternData data, ref Pattern pattern, ref string errString, int localeId )
+        public int GetPatternForTask( PatternData data, ref Pattern pattern, ref string errString, int localeId )
         {
             int error = 0;
             int freq_type = 0;
@@ -831,7 +831,7 @@ namespace GALLANIX.WebServer.Controllers
         }
     }
 
-    public class __PatternData
+    public class PatternData
     {
         public string freq_type { get; set; }
         public string freq_interval { get; set; }
