@@ -98,12 +98,12 @@ namespace GALLANIX.WebServer.Controllers
         public IActionResult ResubmitJob(string jobId)
         {
             Logger.Write(Severity.Info, "Processing request for POST /Job/{jobId}/Action/Resubmit");
-            int clId = GetConvertParameter<int>("jobId", 0);
-            if (clId == 0) throw new ParameterException("Invalid Job id.");
+            int id = GetConvertParameter<int>("jobId", 0);
+            if (id == 0) throw new ParameterException("Invalid Job id.");
 
             var jobHandler = new CVJob();
 
-            return Ok(jobHandler.ResubmitJob(clId, LoggedInUserId, CurrentLocaleId));
+            return Ok(jobHandler.ResubmitJob(id, LoggedInUserId, CurrentLocaleId));
         }
 
         [HttpPost("Jobs/Dates")]
@@ -498,41 +498,41 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("/JobDetails")]
         public IActionResult GetJobDetails([FromBody] JobDetailRequest request)
         {
-            WebSessionInfo.GetLoggedInUserInfo(out string _, out int capId, out string _);
+            WebSessionInfo.GetLoggedInUserInfo(out string _, out int userId, out string _);
 
             //Parse Request
-            JobDetailResponse resp = JMDbContext.GetRunningJobDetails(capId, request);
+            JobDetailResponse resp = JMDbContext.GetRunningJobDetails(userId, request);
             return Ok(resp);
         }
 
         [HttpGet("Jobs/{start}/{end}")]
         public IActionResult GetJobs_Get(string start, string end)
         {
-            var startDownloadOnView = GetConvertParameter<int>("start", 0);
-            var endDownloadOnView = GetConvertParameter<int>("end", 0);
+            var startIndex = GetConvertParameter<int>("start", 0);
+            var endIndex = GetConvertParameter<int>("end", 0);
 
             var request = new JobListRequest 
             {
                 localeId = CurrentLocaleId,
                 pagingConfig = new PagingConfig
                 {
-                    offset = startDownloadOnView,
-                    limit = endDownloadOnView - startDownloadOnView
+                    offset = startIndex,
+                    limit = endIndex - startIndex
                 }
             };
 
             //Validate Session
-            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int capId, out string _);
+            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int userId, out string _);
 
-            JobListResponse resp = JMDbContext.GetRunningJobSummary(capId, request);
+            JobListResponse resp = JMDbContext.GetRunningJobSummary(userId, request);
             return Ok(resp);
         }
 
         [HttpPost("Jobs/{start}/{end}")]
         public IActionResult GetJobs_Post(string start, string end, [FromBody] JobFilter jobFilter)
         {
-            var startDownloadOnView = GetConvertParameter<int>("start", 0);
-            var endDownloadOnView = GetConvertParameter<int>("end", 0);
+            var startIndex = GetConvertParameter<int>("start", 0);
+            var endIndex = GetConvertParameter<int>("end", 0);
 
             var request = new JobListRequest
             {
@@ -540,15 +540,15 @@ namespace GALLANIX.WebServer.Controllers
                 jobFilter = jobFilter,
                 pagingConfig = new PagingConfig
                 {
-                    offset = startDownloadOnView,
-                    limit = endDownloadOnView - startDownloadOnView
+                    offset = startIndex,
+                    limit = endIndex - startIndex
                 }
             };
 
             //Validate Session
-            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int capId, out string _);
+            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int userId, out string _);
 
-            JobListResponse resp = JMDbContext.GetRunningJobSummary(capId, request);
+            JobListResponse resp = JMDbContext.GetRunningJobSummary(userId, request);
             return Ok(resp);
         }
          [HttpGet("JobControllerFilters")]
@@ -573,7 +573,7 @@ namespace GALLANIX.WebServer.Controllers
 
             var request = CVWebUtil.ReplaceInputParams(GetJobListRequestObj(client, 0, jobFilter, jobCategory, completedJobLookupTime), WebSessionInfo.Parameters);
 
-            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int capId, out string _);
+            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int userId, out string _);
 
             var resp = CVWebHandlerQAPI.ProcessMessageQAPI<JobListRequest>(request);
             return Ok(resp);
@@ -591,11 +591,11 @@ namespace GALLANIX.WebServer.Controllers
         public IActionResult GetJobsListSummary([FromBody] JobListRequest jobListRequest)
         {
             //Validate Session
-            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int capId, out string _);
+            WebSessionInfo.GetLoggedInUserInfo(out string guid, out int userId, out string _);
 
             jobListRequest.localeId = (int)WebSessionInfo.LocaleId;
 
-            var resp = JMDbContext.GetRunningJobSummary(capId, jobListRequest);
+            var resp = JMDbContext.GetRunningJobSummary(userId, jobListRequest);
 
             new CometHandler().ProcessOperationForCometContext(jobListRequest, resp);
 
