@@ -53,7 +53,7 @@ namespace GALLANIX.WebServer.Controllers
         [HttpGet("Job/{jobId}/TaskDetails")]
         public IActionResult GetTaskDetailsForJob(int jobId)
         {
-            var resp = CVWebHandlerQAPI.ProcessMessageQAPI<GetTaskDetailByJobReq>(new GetTaskDetailByJobReq { jobId = (long)jobId });
+            var resp = CVWebHandlerQAPI.ProcessMessageQAPI<GetTaskDetailByJobReq>(new GetTaskDetailByJobReq { jobId = jobId });
             return Ok(resp);
         }
 
@@ -208,9 +208,7 @@ namespace GALLANIX.WebServer.Controllers
             var filter = new JobFilter();
             if (!String.IsNullOrEmpty(eJobType))
             {
-                var eJobTypeList = new List<EJobType>();
-                eJobTypeList = GetFilterEJobTypeList(eJobType);
-                filter.jobTypeList = eJobTypeList;
+                filter.jobTypeList = GetFilterEJobTypeList(eJobType);
             }
             if (completedJobLookupTime == 0)
             {
@@ -237,10 +235,8 @@ namespace GALLANIX.WebServer.Controllers
 
             page.sortField = "jobId";
             page.sortDirection = SortDir.Asc;
-            var offset = GetConvertHeaderValue<int>("offset", 0, "GetJobListRequestObj");
-            page.offset = offset;
-            var limit = GetConvertHeaderValue<int>("limit", 100, "GetJobListRequestObj");
-            page.limit = limit;
+            page.offset = GetConvertHeaderValue<int>("offset", 0, "GetJobListRequestObj");
+            page.limit = GetConvertHeaderValue<int>("limit", 100, "GetJobListRequestObj");
 
             jobRequest.pagingConfig = page;
             jobRequest.jobFilter = filter;
@@ -398,8 +394,7 @@ namespace GALLANIX.WebServer.Controllers
                 {
                     try
                     {
-                        var appTypeList = new List<int>();
-                        appTypeList = applicationIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
+                        var appTypeList = applicationIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
                         var iDAEntityList = new List<IDAEntity>();
                         foreach (var app_idTemp in appTypeList)
                         {
@@ -407,7 +402,6 @@ namespace GALLANIX.WebServer.Controllers
                             serverTemp.applicationId = app_idTemp;
                             iDAEntityList.Add(serverTemp);
                         }
-                        jobFilterObj.appType = new List<IDAEntity>();
                         jobFilterObj.appType = iDAEntityList;
                     }
                     catch (Exception e)
@@ -423,8 +417,7 @@ namespace GALLANIX.WebServer.Controllers
                 {
                     try
                     {
-                        var netClntIdList = new List<int>();
-                        netClntIdList = clientIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
+                        var netClntIdList = clientIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
                         var clientEntityList = new List<ClientEntity>();
                         foreach (var client_idTemp in netClntIdList)
                         {
@@ -432,7 +425,6 @@ namespace GALLANIX.WebServer.Controllers
                             cTemp.clientId = client_idTemp;
                             clientEntityList.Add(cTemp);
                         }
-                        jobFilterObj.clientList = new List<ClientEntity>();
                         jobFilterObj.clientList = clientEntityList;
                     }
                     catch (Exception e)
@@ -452,7 +444,6 @@ namespace GALLANIX.WebServer.Controllers
                 }
 
                 getJobCmpltdDetReqObj.scope = GetConvertParameter<JobListScope>("scope", JobListScope.Jobs);
-                getJobCmpltdDetReqObj.jobFilter = new JobFilter();
                 getJobCmpltdDetReqObj.jobFilter = jobFilterObj;
             }
             catch (Exception e)
