@@ -396,11 +396,11 @@ namespace GALLANIX.WebServer.Controllers
                     {
                         var appTypeList = applicationIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
                         var iDAEntityList = new List<IDAEntity>();
-                        foreach (var app_idTemp in appTypeList)
+                        foreach (var applicationId in appTypeList)
                         {
-                            var serverTemp = new IDAEntity();
-                            serverTemp.applicationId = app_idTemp;
-                            iDAEntityList.Add(serverTemp);
+                            var appEntity = new IDAEntity();
+                            appEntity.applicationId = applicationId;
+                            iDAEntityList.Add(appEntity);
                         }
                         jobFilterObj.appType = iDAEntityList;
                     }
@@ -417,13 +417,13 @@ namespace GALLANIX.WebServer.Controllers
                 {
                     try
                     {
-                        var netClntIdList = clientIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
+                        var clientIds = clientIdList.Split(',', StringSplitOptions.None).Select(int.Parse).ToList();
                         var clientEntityList = new List<ClientEntity>();
-                        foreach (var client_idTemp in netClntIdList)
+                        foreach (var clientId in clientIds)
                         {
-                            var cTemp = new ClientEntity();
-                            cTemp.clientId = client_idTemp;
-                            clientEntityList.Add(cTemp);
+                            var clientEntity = new ClientEntity();
+                            clientEntity.clientId = clientId;
+                            clientEntityList.Add(clientEntity);
                         }
                         jobFilterObj.clientList = clientEntityList;
                     }
