@@ -30,14 +30,8 @@ namespace GALLANIX.WebServer.Controllers
        
         public TaskController( IServiceProvider provider ) : base( provider )
         {
-            int id = 0; 
-            string username = null;
-            System.Guid gid = System.Guid.Empty;
-            
-            this.WebSessionInfo.GetLoggedInUserInfo(out gid, out id, out username );
+            this.WebSessionInfo.GetLoggedInUserInfo(out System.Guid gid, out this.LoggedInUserId, out this.LoggedInUsername );
 
-            this.LoggedInUserId = id;
-            this.LoggedInUsername = username;
             this.ServiceProvider = provider;
 
             this.CurrentLocaleId = (int)(this.WebSessionInfo.LocaleId);      
@@ -73,7 +67,6 @@ namespace GALLANIX.WebServer.Controllers
                         subtask.subTaskOperation = TModifyOperationType.modify;
                     }
                 }
-                reqXML.taskInfo.subTasks = subtaskInfoArray;
             }
             
 
