@@ -694,53 +694,53 @@ namespace GALLANIX.WebServer.Controllers
         public int GetPatternForTask( PatternData data, ref Pattern pattern, ref string errString, int localeId )
         {
             int error = 0;
-            int freq_type = 0;
+            int value = 0;
             EVEventCppSharp _event = new EVEventCppSharp();
 
             pattern = new Pattern();
             if (data?.freq_type != null)
             {
-                if (!int.TryParse(data.freq_type, out freq_type))
+                if (!int.TryParse(data.freq_type, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect freq_type input paramenter.", ref errString);
                 }
-                pattern.freq_type = (FreqType)freq_type;
+                pattern.freq_type = (FreqType)value;
             }
 
             if (data?.freq_interval != null)
             {
-                if (!int.TryParse(data.freq_interval, out freq_type))
+                if (!int.TryParse(data.freq_interval, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect freq_interval input paramenter.", ref errString);
                 }
-                pattern.freq_interval = (uint)freq_type;
+                pattern.freq_interval = (uint)value;
             }
 
             if (data?.active_start_date != null)
             {
-                if (!int.TryParse(data.active_start_date, out freq_type))
+                if (!int.TryParse(data.active_start_date, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect active_start_date input paramenter.", ref errString);
                 }
-                pattern.active_start_date = (uint)freq_type;
+                pattern.active_start_date = (uint)value;
             }
 
             if (data?.active_start_time != null)
             {
-                if (!int.TryParse(data.active_start_time, out freq_type))
+                if (!int.TryParse(data.active_start_time, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect active_start_time input paramenter.", ref errString);
                 }
-                pattern.active_start_time = freq_type;
+                pattern.active_start_time = value;
             }
 
             if (data?.freq_recurrence_factor != null)
             {
-                if (!int.TryParse(data.freq_recurrence_factor, out freq_type))
+                if (!int.TryParse(data.freq_recurrence_factor, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect freq_recurrence_factor input paramenter.", ref errString);
                 }
-                pattern.freq_recurrence_factor = (uint)freq_type;
+                pattern.freq_recurrence_factor = (uint)value;
             }
             else
             {
@@ -749,65 +749,65 @@ namespace GALLANIX.WebServer.Controllers
 
             if (data?.freq_subday_interval != null)
             {
-                if (!int.TryParse(data.freq_subday_interval, out freq_type))
+                if (!int.TryParse(data.freq_subday_interval, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect freq_subday_interval input paramenter.", ref errString);
                 }
-                pattern.freq_subday_interval = (uint)freq_type;
+                pattern.freq_subday_interval = (uint)value;
             }
 
             if (data?.active_end_date != null)
             {
-                if (!int.TryParse(data.active_end_date, out freq_type))
+                if (!int.TryParse(data.active_end_date, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect active_end_date input paramenter.", ref errString);
                 }
-                pattern.active_end_date = (uint)freq_type;
+                pattern.active_end_date = (uint)value;
             }
 
             if (data?.active_end_time != null)
             {
-                if (!int.TryParse(data.active_end_time, out freq_type))
+                if (!int.TryParse(data.active_end_time, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect active_end_time input paramenter.", ref errString);
                 }
-                pattern.active_end_time = freq_type;
+                pattern.active_end_time = value;
             }
 
             if (data?.active_end_occurence != null)
             {
-                if (!int.TryParse(data.active_end_occurence, out freq_type))
+                if (!int.TryParse(data.active_end_occurence, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect active_end_occurence input paramenter.", ref errString);
                 }
-                pattern.active_end_occurence = (uint)freq_type;
+                pattern.active_end_occurence = (uint)value;
             }
 
             if (data?.freq_restart_interval != null)
             {
-                if (!int.TryParse(data.freq_restart_interval, out freq_type))
+                if (!int.TryParse(data.freq_restart_interval, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect freq_restart_interval input paramenter.", ref errString);
                 }
-                pattern.freq_restart_interval = (uint)freq_type;
+                pattern.freq_restart_interval = (uint)value;
             }
             if (data?.timezoneId != null)
             {
-                if(!int.TryParse(data.timezoneId, out freq_type))
+                if(!int.TryParse(data.timezoneId, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect time zone id input paramenter.", ref errString);
                 }
                 pattern.timeZone = new CVTimeZone();
-                pattern.timeZone.TimeZoneID = (uint)freq_type;
+                pattern.timeZone.TimeZoneID = (uint)value;
             }
             if (data?.calendarId != null)
             {
-                if (!int.TryParse(data.calendarId, out freq_type))
+                if (!int.TryParse(data.calendarId, out value))
                 {
                     return ReturnGenericError(_event, EvWebClientIncorrectInputParameters, localeId, "Incorrect calendar id input paramenter.", ref errString);
                 }
                 pattern.calendar = new CalendarEntity();
-                pattern.calendar.calendarId = freq_type;
+                pattern.calendar.calendarId = value;
             }
 
 
